@@ -561,9 +561,9 @@ namespace GarmeLor
 
         public bool CanWritePacket()
         {
-            // Expresses the full ring as the writer being a lap ahead and directly behind the
-            // reader.
-            return recv_packet_ptr_0 > copy_packet_ptr_0 && recv_packet_ptr == copy_packet_ptr - 1;
+            // The writer may fill all but one slot, counted across laps, since a full ring would
+            // make the two indices equal, which CanReadPacket takes for an empty one.
+            return (recv_packet_ptr_0 - copy_packet_ptr_0) * packet_length + recv_packet_ptr - copy_packet_ptr < packet_length - 1;
         }
     }
 }

@@ -55,17 +55,22 @@ namespace GarmeLor
                         if (a == null || a.Length < 2)
                             continue;
 
+                        // A failed parse writes zero into its out argument, so a port is parsed
+                        // into a local first and a bad value leaves the port as it was.
+                        int port;
                         if (string.Compare(a[0], "listen_port", true) == 0)
                         {
-                            // A failed parse still writes zero into the port field, so a bad value
-                            // leaves the port at 0 rather than at its default.
-                            if (!Int32.TryParse(a[1], out listen_port))
+                            if (!Int32.TryParse(a[1], out port))
                                 MessageBox.Show("Invalid port: " + a[1]);
+                            else
+                                listen_port = port;
                         }
                         else if (string.Compare(a[0], "notify_port", true) == 0)
                         {
-                            if (!Int32.TryParse(a[1], out notify_port))
+                            if (!Int32.TryParse(a[1], out port))
                                 MessageBox.Show("Invalid port: " + a[1]);
+                            else
+                                notify_port = port;
                         }
                         else if (string.Compare(a[0], "fullscreen", true) == 0)
                         {
