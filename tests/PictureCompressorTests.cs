@@ -50,7 +50,10 @@ namespace GarmeLor.Tests
             }
             byte[][] pixels = new byte[xs * ys][];
             for (int i = 0; i < pixels.Length; i++)
-                pixels[i] = new byte[] { output[i / xs * stride + i % xs * 3], output[i / xs * stride + i % xs * 3 + 1], output[i / xs * stride + i % xs * 3 + 2] };
+            {
+                int o = i / xs * stride + i % xs * 3;
+                pixels[i] = new byte[] { output[o], output[o + 1], output[o + 2] };
+            }
             return pixels;
         }
 
