@@ -177,17 +177,22 @@ namespace GarmeLor
             }
         }
 
+        ContextMenuStrip menus;
+
         private void FullScreen_Click(object sender, EventArgs e)
         {
             try
             {
                 // With one display the primary screen is used directly. Otherwise a menu lets the
-                // user choose a display, and each item carries that screen's bounds in Tag.
+                // user choose a display, and each item carries that screen's bounds in Tag. The
+                // menu of an earlier click is released before a new one is made.
                 if (Screen.AllScreens.Length < 2) 
                     ShowFullScreen(Screen.PrimaryScreen.Bounds);
                 else
                 {
-                    ContextMenuStrip menus = new ContextMenuStrip();
+                    if (menus != null)
+                        menus.Dispose();
+                    menus = new ContextMenuStrip();
                     for (int i = 0; i < Screen.AllScreens.Length; i++)
                     {
                         ToolStripMenuItem menu = new ToolStripMenuItem("Display " + (i + 1).ToString() + (Screen.AllScreens[i].Primary ? " (Primary)" : ""), null, new EventHandler(ShowFullScreen_Click));
@@ -438,8 +443,9 @@ namespace GarmeLor
             try
             {
                 // Wheel events are forwarded only while the pointer is over the picture, because
-                // the form also routes its own wheel events here.
-                if (!can_hide_cursor)
+                // the form also routes its own wheel events here. While the picture has the focus
+                // it gets each notch itself, and the form's event is the same notch again.
+                if (!can_hide_cursor || (sender != MainPicture && MainPicture.Focused))
                     return;
 
                 if (pr == null)

@@ -54,6 +54,20 @@ namespace GarmeLor.Tests
             return udp.Receive(ref from);
         }
 
+        static byte[] NextButMoves(UdpClient udp)
+        {
+            byte[] datagram;
+            do
+                datagram = Receive(udp);
+            while (datagram[0] == 2 && datagram[datagram.Length - 1] == 0);
+            return datagram;
+        }
+
+        static void Invoke(Control control, string method, object argument)
+        {
+            typeof(Control).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, new object[] { argument });
+        }
+
         /// <summary>
         /// Connects as the presentation server once the receiver listens.
         /// </summary>
@@ -95,15 +109,17 @@ namespace GarmeLor.Tests
                     SendPicture(new BinaryWriter(server.GetStream()), 100, 50, pixels);
                     WaitFor(() => f.Controls.Find("CurrentSize", true)[0].Text == "100x50");
 
+                    // A notch of the wheel over the focused picture reaches the form too, but is sent
+                    // once: the next datagram after it, moves of the pointer aside, is the click.
+                    view.Focus();
+                    Invoke(view, "OnMouseEnter", EventArgs.Empty);
+                    Invoke(view, "WndProc", Message.Create(view.Handle, 0x020A, (IntPtr)(120 << 16), (IntPtr)(150 << 16 | 200)));
+
                     // The picture is drawn 400x200 at (0, 50), so (200, 150) is its (50, 25). Moves
                     // of the pointer over the window may come first, as releases of no button.
-                    typeof(Control).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance)
-                        .Invoke(view, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 200, 150, 0) });
-                    byte[] datagram;
-                    do
-                        datagram = Receive(udp);
-                    while (datagram[datagram.Length - 1] == 0);
-                    Assert.Equal(new byte[] { 2, 0, 0, 0x10, 0, 50, 0, 0, 0, 25, 0, 0, 0, 1 }, datagram);
+                    Invoke(view, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 200, 150, 0));
+                    Assert.Equal(3, NextButMoves(udp)[0]);
+                    Assert.Equal(new byte[] { 2, 0, 0, 0x10, 0, 50, 0, 0, 0, 25, 0, 0, 0, 1 }, NextButMoves(udp));
                 }
                 f.Close();
             }
