@@ -531,12 +531,12 @@ namespace GarmeLor
     }
 
     /// <summary>
-    /// Indices for a ring of packet slots. The writer and reader each wrap at packet_length. The _0
-    /// counters count completed laps, which tell a full ring apart from an empty one.
+    /// Indices for a ring of packet slots. The writer and reader each wrap at packet_length. Their
+    /// counts of completed laps tell a full ring apart from an empty one.
     /// </summary>
     class PacketPtr
     {
-        public volatile int recv_packet_ptr, copy_packet_ptr, recv_packet_ptr_0, copy_packet_ptr_0;
+        public volatile int recv_packet_ptr, copy_packet_ptr, recv_packet_laps, copy_packet_laps;
         public int packet_length;
 
         public void WriteNextPacket()
@@ -545,7 +545,7 @@ namespace GarmeLor
             if (recv_packet_ptr == packet_length)
             {
                 recv_packet_ptr = 0;
-                recv_packet_ptr_0++;
+                recv_packet_laps++;
             }
         }
 
@@ -555,7 +555,7 @@ namespace GarmeLor
             if (copy_packet_ptr == packet_length)
             {
                 copy_packet_ptr = 0;
-                copy_packet_ptr_0++;
+                copy_packet_laps++;
             }
         }
 
@@ -569,7 +569,7 @@ namespace GarmeLor
         {
             // The writer may fill all but one slot, counted across laps, since a full ring would
             // make the two indices equal, which CanReadPacket takes for an empty one.
-            return (recv_packet_ptr_0 - copy_packet_ptr_0) * packet_length + recv_packet_ptr - copy_packet_ptr < packet_length - 1;
+            return (recv_packet_laps - copy_packet_laps) * packet_length + recv_packet_ptr - copy_packet_ptr < packet_length - 1;
         }
     }
 }
