@@ -260,8 +260,8 @@ namespace GarmeLor
                                 sxs = (int)(i - c);
                                 rs = Math.DivRem(sxs, xs, out xr); // get remainder and value
 
-                                xr *= (3);
-                                sxs = (int)(scanline * rs) + xr;
+                                xr *= 3;
+                                sxs = scanline * rs + xr;
                                 r = output[sxs++];
                                 g = output[sxs++];
                                 b = output[sxs++];
@@ -286,7 +286,7 @@ namespace GarmeLor
                             value >>= 1;
                             r = (byte)((value >> 16) & 0x000000FF);
                             g = (byte)((value >> 8) & 0x000000FF);
-                            b = (byte)((value & 0x000000FF));
+                            b = (byte)(value & 0x000000FF);
                             shift += 25;
                             obuf[pl++] = r;
                             obuf[pl++] = g;
@@ -449,8 +449,8 @@ namespace GarmeLor
                                     sxs = (int)(i - z);
                                     rs = Math.DivRem(sxs, xs, out xr); // get remainder and value
 
-                                    xr *= (3);
-                                    sxs = (int)(scanline * rs) + xr;
+                                    xr *= 3;
+                                    sxs = scanline * rs + xr;
                                     r = output[sxs++];
                                     g = output[sxs++];
                                     b = output[sxs++];
@@ -476,8 +476,8 @@ namespace GarmeLor
                                     sxs = (int)(i - z);
                                     rs = Math.DivRem(sxs, xs, out xr); // get remainder and value
 
-                                    xr *= (3);
-                                    sxs = (int)(scanline * rs) + xr;
+                                    xr *= 3;
+                                    sxs = scanline * rs + xr;
                                     r = output[sxs++];
                                     g = output[sxs++];
                                     b = output[sxs++];
@@ -521,9 +521,9 @@ namespace GarmeLor
                         {
                             asi[x] = abuffer[x];
                         }
-                        x *= (8);
-                        c1 = (byte*)(abuffer);
-                        c2 = (byte*)(asi);
+                        x *= 8;
+                        c1 = (byte*)abuffer;
+                        c2 = (byte*)asi;
                         for (int j = 0; j < aa; j++)
                         {
                             c2[x] = c1[x];
