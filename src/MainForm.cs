@@ -42,7 +42,7 @@ namespace GarmeLor
             }
             catch (Exception e1)
             {
-                MessageBox.Show(e1.Message.ToString(), "Error 2", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(e1.Message, "Error 2", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
@@ -79,7 +79,7 @@ namespace GarmeLor
             }
             catch (Exception e1)
             {
-                MessageBox.Show(e1.Message.ToString(), "Error 3", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(e1.Message, "Error 3", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
@@ -119,7 +119,7 @@ namespace GarmeLor
             }
             catch (Exception e1)
             {
-                MessageBox.Show(e1.Message.ToString(), "Error 4", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(e1.Message, "Error 4", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
@@ -173,7 +173,7 @@ namespace GarmeLor
             }
             catch (Exception e1)
             {
-                MessageBox.Show(e1.Message.ToString(), "Error 5", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(e1.Message, "Error 5", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
@@ -204,7 +204,7 @@ namespace GarmeLor
             }
             catch (Exception e1)
             {
-                MessageBox.Show(e1.Message.ToString(), "Error 6", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(e1.Message, "Error 6", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
@@ -227,7 +227,7 @@ namespace GarmeLor
             }
             catch (Exception e1)
             {
-                MessageBox.Show(e1.Message.ToString(), "Error 7", MessageBoxButtons.OK, MessageBoxIcon.Error); 
+                MessageBox.Show(e1.Message, "Error 7", MessageBoxButtons.OK, MessageBoxIcon.Error); 
             }
         }
 
@@ -280,7 +280,7 @@ namespace GarmeLor
             }
             catch (Exception e1)
             {
-                MessageBox.Show(e1.Message.ToString(), "Error 8", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(e1.Message, "Error 8", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
@@ -303,7 +303,7 @@ namespace GarmeLor
             }
             catch (Exception e1)
             {
-                MessageBox.Show(e1.Message.ToString(), "Error 9", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(e1.Message, "Error 9", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
@@ -361,7 +361,7 @@ namespace GarmeLor
             }
             catch (Exception e1)
             {
-                MessageBox.Show(e1.Message.ToString(), "Error 10", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(e1.Message, "Error 10", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
@@ -389,7 +389,7 @@ namespace GarmeLor
             }
             catch (Exception e1)
             {
-                MessageBox.Show(e1.Message.ToString(), "Error 11", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(e1.Message, "Error 11", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
@@ -434,7 +434,7 @@ namespace GarmeLor
             }
             catch (Exception e1)
             {
-                MessageBox.Show(e1.Message.ToString(), "Error 12", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(e1.Message, "Error 12", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
@@ -468,7 +468,7 @@ namespace GarmeLor
             }
             catch (Exception e1)
             {
-                MessageBox.Show(e1.Message.ToString(), "Error 13", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(e1.Message, "Error 13", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 

@@ -108,7 +108,7 @@ namespace GarmeLor
             }
             catch (Exception e)
             {
-                MessageBox.Show(e.Message.ToString(), "Error 1", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(e.Message, "Error 1", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
 
             // Reached on every path except the usage message, which returns early without closing
