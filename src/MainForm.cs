@@ -313,6 +313,10 @@ namespace GarmeLor
             
             if (pr != null)
                 pr.Stop();
+
+            // The display menu is not one of the form's controls, so it is released here.
+            if (menus != null)
+                menus.Dispose();
         }
 
         private void MainPicture_Click(object sender, EventArgs e)
